@@ -50,12 +50,12 @@ internal static class PdvLauncher {
     }
 
     private static bool ActivateRunningPdv() {
-        foreach (Process item in Process.GetProcessesByName("FrontChatPDV")) {
-            using (item) {
-                if (item.Id == Process.GetCurrentProcess().Id) continue;
+        foreach (Process process in Process.GetProcessesByName("FrontChatPDV")) {
+            using (process) {
+                if (process.Id == Process.GetCurrentProcess().Id) continue;
                 try {
-                    if (!String.Equals(item.MainModule.FileName, Executable, StringComparison.OrdinalIgnoreCase)) continue;
-                    if (item.MainWindowHandle != IntPtr.Zero) SetForegroundWindow(item.MainWindowHandle);
+                    if (!String.Equals(process.MainModule.FileName, Executable, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (process.MainWindowHandle != IntPtr.Zero) SetForegroundWindow(process.MainWindowHandle);
                     return true;
                 } catch (Win32Exception) {
                 } catch (InvalidOperationException) {}
@@ -98,10 +98,10 @@ internal static class PdvLauncher {
         CheckReparsePoint(folder);
     }
 
-    private static void CheckReparsePoint(string file) {
+    private static void CheckReparsePoint(string path) {
         try {
-            if ((File.GetAttributes(file) & FileAttributes.ReparsePoint) != 0)
-                throw new IOException("O Windows redirecionou um caminho da instalação. Verifique " + file + ".");
+            if ((File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0)
+                throw new IOException("O Windows redirecionou um caminho da instalação. Verifique " + path + ".");
         } catch (FileNotFoundException) {
         } catch (DirectoryNotFoundException) {
         }
